@@ -1,0 +1,7 @@
+namespace JellyDoot.Models
+{
+    public class ErrorResponse
+    {
+        public string Error { get; set; } = string.Empty;
+    }
+}
