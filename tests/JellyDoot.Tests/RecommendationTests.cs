@@ -1,0 +1,76 @@
+using System.Net;
+using System.Net.Http.Json;
+
+namespace JellyDoot.Tests;
+
+public class RecommendationTests(HostFixture host) : HostTests(host)
+{
+    [Fact]
+    public async Task Recommend_toggles_on_and_off_with_the_count_and_the_username()
+    {
+        var item = NewItem();
+        var on = await HostFixture.Json(await Host.Recommend("alice", item));
+        Assert.Equal(("recommended", 1), ((string)on["Status"]!, (int)on["RecommendationCount"]!));
+        await Host.Recommend("bob", item);
+
+        var recs = await Host.Get(null, $"/JellyDoot/recommendations/{item}");
+        Assert.Equal(["alice", "bob"], recs.AsArray().Select(r => (string)r!["Username"]!).Order());
+
+        var off = await HostFixture.Json(await Host.Recommend("alice", item));
+        Assert.Equal(("unrecommended", 1), ((string)off["Status"]!, (int)off["RecommendationCount"]!));
+    }
+
+    [Fact]
+    public async Task Reads_give_all_recommendations_by_item_the_count_and_hasVoted()
+    {
+        var item = NewItem();
+        await Host.Recommend("admin", item);
+        var adminId = Host.Users["admin"].Id;
+
+        var all = await Host.Get(null, "/JellyDoot/recommendations");
+        Assert.Contains(all.AsArray(), r => (string)r!["ItemId"]! == item && (string)r["UserId"]! == adminId);
+        Assert.Single((await Host.Get(null, $"/JellyDoot/recommendations/{item}")).AsArray());
+        Assert.Equal(1, (int)(await Host.Get(null, $"/JellyDoot/recommendations/{item}/count"))["count"]!);
+        Assert.True((bool)(await Host.Get(null, $"/JellyDoot/recommendations/{item}/hasVoted/{adminId}"))["voted"]!);
+        Assert.False((bool)(await Host.Get(null, $"/JellyDoot/recommendations/{item}/hasVoted/{Host.Users["bob"].Id}"))["voted"]!);
+    }
+
+    [Fact]
+    public async Task Global_limit_blocks_new_recommendations_but_not_taking_one_back()
+    {
+        var total = (await Host.Get(null, "/JellyDoot/recommendations")).AsArray().Count;
+        await Host.Configure(c => c.GlobalRecommendationLimit = total + 1);
+        var mine = NewItem();
+
+        Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
+        var blocked = await Host.Recommend("bob", NewItem());
+        Assert.Equal(HttpStatusCode.Forbidden, blocked.StatusCode);
+        Assert.Equal("Global recommendation limit reached", (string)(await HostFixture.Json(blocked))["Error"]!);
+        Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Per_user_limit_blocks_new_recommendations_but_not_taking_one_back()
+    {
+        var aliceId = Host.Users["alice"].Id;
+        var count = (await Host.Get(null, "/JellyDoot/recommendations")).AsArray().Count(r => (string)r!["UserId"]! == aliceId);
+        await Host.Configure(c => c.PerUserRecommendationLimit = count + 1);
+        var (mine, other) = (NewItem(), NewItem());
+
+        Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
+        var blocked = await Host.Recommend("alice", other);
+        Assert.Equal(HttpStatusCode.Forbidden, blocked.StatusCode);
+        Assert.Equal("User recommendation limit reached", (string)(await HostFixture.Json(blocked))["Error"]!);
+        Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", other)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Recommend_needs_a_signed_in_caller_and_an_item()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Host.Client().PostAsJsonAsync("/JellyDoot/recommend", new { itemId = NewItem() })).StatusCode);
+        var missing = await Host.Client("alice").PostAsJsonAsync("/JellyDoot/recommend", new { itemId = " " });
+        Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+        Assert.Equal("Missing itemId", (string)(await HostFixture.Json(missing))["Error"]!);
+    }
+}
