@@ -34,6 +34,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         // early while any line with this plugin attribute is still present.
         ScriptInjector.Remove("JellyDoot", appPaths, logger);
         ScriptInjector.Add("JellyDoot", appPaths, logger);
+        ChunkPatcher.Patch(appPaths.WebPath, logger);
     }
 
     public IEnumerable<PluginPageInfo> GetPages() => new[]
