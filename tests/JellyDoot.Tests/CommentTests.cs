@@ -11,12 +11,6 @@ public class CommentTests(HostFixture host) : HostTests(host)
     private Task<HttpResponseMessage> Delete(string user, int id)
         => Host.Client(user).DeleteAsync($"/JellyDoot/comments/{id}");
 
-    private static async Task AssertError(HttpStatusCode status, string error, HttpResponseMessage res)
-    {
-        Assert.Equal(status, res.StatusCode);
-        Assert.Equal(error, (string)(await HostFixture.Json(res))["Error"]!);
-    }
-
     [Fact]
     public async Task Comments_are_added_trimmed_with_the_username_and_listed_by_item()
     {

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -82,6 +83,13 @@ public abstract class HostTests(HostFixture host) : IAsyncLifetime
     protected HostFixture Host { get; } = host;
 
     protected static string NewItem() => Guid.NewGuid().ToString("N");
+
+    /// <summary>Checks an API error: its status and the Error text of its body.</summary>
+    protected static async Task AssertError(HttpStatusCode status, string error, HttpResponseMessage res)
+    {
+        Assert.Equal(status, res.StatusCode);
+        Assert.Equal(error, (string)(await HostFixture.Json(res))["Error"]!);
+    }
 
     public Task InitializeAsync() => Host.Configure();
 

@@ -43,9 +43,7 @@ public class RecommendationTests(HostFixture host) : HostTests(host)
         var mine = NewItem();
 
         Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
-        var blocked = await Host.Recommend("bob", NewItem());
-        Assert.Equal(HttpStatusCode.Forbidden, blocked.StatusCode);
-        Assert.Equal("Global recommendation limit reached", (string)(await HostFixture.Json(blocked))["Error"]!);
+        await AssertError(HttpStatusCode.Forbidden, "Global recommendation limit reached", await Host.Recommend("bob", NewItem()));
         Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
     }
 
@@ -58,9 +56,7 @@ public class RecommendationTests(HostFixture host) : HostTests(host)
         var (mine, other) = (NewItem(), NewItem());
 
         Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
-        var blocked = await Host.Recommend("alice", other);
-        Assert.Equal(HttpStatusCode.Forbidden, blocked.StatusCode);
-        Assert.Equal("User recommendation limit reached", (string)(await HostFixture.Json(blocked))["Error"]!);
+        await AssertError(HttpStatusCode.Forbidden, "User recommendation limit reached", await Host.Recommend("alice", other));
         Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", mine)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await Host.Recommend("alice", other)).StatusCode);
     }
@@ -69,8 +65,7 @@ public class RecommendationTests(HostFixture host) : HostTests(host)
     public async Task Recommend_needs_a_signed_in_caller_and_an_item()
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await Host.Client().PostAsJsonAsync("/JellyDoot/recommend", new { itemId = NewItem() })).StatusCode);
-        var missing = await Host.Client("alice").PostAsJsonAsync("/JellyDoot/recommend", new { itemId = " " });
-        Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
-        Assert.Equal("Missing itemId", (string)(await HostFixture.Json(missing))["Error"]!);
+        await AssertError(HttpStatusCode.BadRequest, "Missing itemId",
+            await Host.Client("alice").PostAsJsonAsync("/JellyDoot/recommend", new { itemId = " " }));
     }
 }
