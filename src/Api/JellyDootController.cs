@@ -12,6 +12,7 @@ using Microsoft.Extensions.Logging;
 namespace JellyDoot.Api
 {
     [ApiController]
+    [Authorize]
     [Route("JellyDoot")]
     public class JellyDootController : ControllerBase
     {

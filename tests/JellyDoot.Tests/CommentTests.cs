@@ -18,7 +18,7 @@ public class CommentTests(HostFixture host) : HostTests(host)
         await Host.AddComment("alice", item, "  great film ");
         await Host.AddComment("bob", item, "agreed");
 
-        var list = (await Host.Get(null, $"/JellyDoot/comments/{item}")).AsArray();
+        var list = (await Host.Get("bob", $"/JellyDoot/comments/{item}")).AsArray();
         Assert.Equal(["alice: great film", "bob: agreed"],
             list.Select(c => $"{c!["Username"]}: {c["Text"]}").Order());
     }
@@ -30,9 +30,9 @@ public class CommentTests(HostFixture host) : HostTests(host)
         var id = await Host.AddComment("alice", item, "first");
 
         Assert.Equal(HttpStatusCode.OK, (await Edit("alice", id, " changed ")).StatusCode);
-        Assert.Equal("changed", (string)(await Host.Get(null, $"/JellyDoot/comments/{item}"))[0]!["Text"]!);
+        Assert.Equal("changed", (string)(await Host.Get("bob", $"/JellyDoot/comments/{item}"))[0]!["Text"]!);
         Assert.Equal(HttpStatusCode.OK, (await Delete("alice", id)).StatusCode);
-        Assert.Empty((await Host.Get(null, $"/JellyDoot/comments/{item}")).AsArray());
+        Assert.Empty((await Host.Get("bob", $"/JellyDoot/comments/{item}")).AsArray());
     }
 
     [Fact]
@@ -67,6 +67,6 @@ public class CommentTests(HostFixture host) : HostTests(host)
         await AssertError(HttpStatusCode.BadRequest, "Missing comment text", await Edit("alice", id, ""));
         await AssertError(HttpStatusCode.NotFound, "Comment not found", await Edit("alice", int.MaxValue, "text"));
         await AssertError(HttpStatusCode.NotFound, "Comment not found", await Delete("alice", int.MaxValue));
-        await AssertError(HttpStatusCode.Unauthorized, "Not authenticated", await Host.Client().DeleteAsync($"/JellyDoot/comments/{id}"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Host.Client().DeleteAsync($"/JellyDoot/comments/{id}")).StatusCode);
     }
 }

@@ -3,7 +3,7 @@ namespace JellyDoot.Tests;
 public class CommunityTests(HostFixture host) : HostTests(host)
 {
     private async Task<List<string>> ItemIds(string query)
-        => (await Host.Get(null, "/JellyDoot/community?pageSize=1000&" + query))["items"]!.AsArray()
+        => (await Host.Get("bob", "/JellyDoot/community?pageSize=1000&" + query))["items"]!.AsArray()
             .Select(i => (string)i!["itemId"]!).ToList();
 
     [Fact]
@@ -24,10 +24,10 @@ public class CommunityTests(HostFixture host) : HostTests(host)
         Assert.True(byUser.IndexOf(byAlice) < byUser.IndexOf(byBob));
 
         var all = await ItemIds("sort=az");
-        var page = await Host.Get(null, "/JellyDoot/community?sort=az&page=2&pageSize=1");
+        var page = await Host.Get("bob", "/JellyDoot/community?sort=az&page=2&pageSize=1");
         Assert.Equal(all.Count, (int)page["total"]!);
         Assert.Equal(all[1], (string)page["items"]![0]!["itemId"]!);
-        var recommenders = (await Host.Get(null, "/JellyDoot/community?pageSize=1000"))["items"]!.AsArray()
+        var recommenders = (await Host.Get("bob", "/JellyDoot/community?pageSize=1000"))["items"]!.AsArray()
             .Single(i => (string)i!["itemId"]! == byTwo)!["recommenders"]!.AsArray().Select(n => (string)n!);
         Assert.Equal(["admin", "alice"], recommenders.Order());
     }

@@ -13,7 +13,7 @@ public class RecommendationTests(HostFixture host) : HostTests(host)
         Assert.Equal(("recommended", 1), ((string)on["Status"]!, (int)on["RecommendationCount"]!));
         await Host.Recommend("bob", item);
 
-        var recs = await Host.Get(null, $"/JellyDoot/recommendations/{item}");
+        var recs = await Host.Get("bob", $"/JellyDoot/recommendations/{item}");
         Assert.Equal(["alice", "bob"], recs.AsArray().Select(r => (string)r!["Username"]!).Order());
 
         var off = await HostFixture.Json(await Host.Recommend("alice", item));
@@ -27,18 +27,18 @@ public class RecommendationTests(HostFixture host) : HostTests(host)
         await Host.Recommend("admin", item);
         var adminId = Host.Users["admin"].Id;
 
-        var all = await Host.Get(null, "/JellyDoot/recommendations");
+        var all = await Host.Get("bob", "/JellyDoot/recommendations");
         Assert.Contains(all.AsArray(), r => (string)r!["ItemId"]! == item && (string)r["UserId"]! == adminId);
-        Assert.Single((await Host.Get(null, $"/JellyDoot/recommendations/{item}")).AsArray());
-        Assert.Equal(1, (int)(await Host.Get(null, $"/JellyDoot/recommendations/{item}/count"))["count"]!);
-        Assert.True((bool)(await Host.Get(null, $"/JellyDoot/recommendations/{item}/hasVoted/{adminId}"))["voted"]!);
-        Assert.False((bool)(await Host.Get(null, $"/JellyDoot/recommendations/{item}/hasVoted/{Host.Users["bob"].Id}"))["voted"]!);
+        Assert.Single((await Host.Get("bob", $"/JellyDoot/recommendations/{item}")).AsArray());
+        Assert.Equal(1, (int)(await Host.Get("bob", $"/JellyDoot/recommendations/{item}/count"))["count"]!);
+        Assert.True((bool)(await Host.Get("bob", $"/JellyDoot/recommendations/{item}/hasVoted/{adminId}"))["voted"]!);
+        Assert.False((bool)(await Host.Get("bob", $"/JellyDoot/recommendations/{item}/hasVoted/{Host.Users["bob"].Id}"))["voted"]!);
     }
 
     [Fact]
     public async Task Global_limit_blocks_new_recommendations_but_not_taking_one_back()
     {
-        var total = (await Host.Get(null, "/JellyDoot/recommendations")).AsArray().Count;
+        var total = (await Host.Get("bob", "/JellyDoot/recommendations")).AsArray().Count;
         await Host.Configure(c => c.GlobalRecommendationLimit = total + 1);
         var mine = NewItem();
 
@@ -51,7 +51,7 @@ public class RecommendationTests(HostFixture host) : HostTests(host)
     public async Task Per_user_limit_blocks_new_recommendations_but_not_taking_one_back()
     {
         var aliceId = Host.Users["alice"].Id;
-        var count = (await Host.Get(null, "/JellyDoot/recommendations")).AsArray().Count(r => (string)r!["UserId"]! == aliceId);
+        var count = (await Host.Get("bob", "/JellyDoot/recommendations")).AsArray().Count(r => (string)r!["UserId"]! == aliceId);
         await Host.Configure(c => c.PerUserRecommendationLimit = count + 1);
         var (mine, other) = (NewItem(), NewItem());
 
@@ -62,8 +62,10 @@ public class RecommendationTests(HostFixture host) : HostTests(host)
     }
 
     [Fact]
-    public async Task Recommend_needs_a_signed_in_caller_and_an_item()
+    public async Task Reading_and_recommending_need_a_signed_in_caller_and_recommending_an_item()
     {
+        foreach (var url in new[] { "recommendations", "community", "comments/" + NewItem() })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Host.Client().GetAsync("/JellyDoot/" + url)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Host.Client().PostAsJsonAsync("/JellyDoot/recommend", new { itemId = NewItem() })).StatusCode);
         await AssertError(HttpStatusCode.BadRequest, "Missing itemId",
             await Host.Client("alice").PostAsJsonAsync("/JellyDoot/recommend", new { itemId = " " }));
