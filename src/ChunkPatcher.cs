@@ -31,7 +31,7 @@ internal static class ChunkPatcher
     private const string OldJdCommentsAny = "<div id=\"jd-comments-section\"";
 
     /// <summary>Strips old injections and inserts the external loader reference.</summary>
-    public static void Patch(string webPath, Microsoft.Extensions.Logging.ILogger logger)
+    public static void Patch(string webPath, ILogger logger)
     {
         if (string.IsNullOrEmpty(webPath)) return;
 
@@ -89,7 +89,7 @@ internal static class ChunkPatcher
 
     // ── Strip previous injections ─────────────────────────────────────────────
 
-    private static string Strip(string chunk, Microsoft.Extensions.Logging.ILogger logger)
+    private static string Strip(string chunk, ILogger logger)
     {
         var before = chunk.Length;
 
@@ -150,7 +150,7 @@ internal static class ChunkPatcher
     /// The button becomes the first child of the button container; the comments
     /// section is placed before the similar-items section.
     /// </summary>
-    private static string PatchHtmlTemplate(string chunk, Microsoft.Extensions.Logging.ILogger logger)
+    private static string PatchHtmlTemplate(string chunk, ILogger logger)
     {
         // Starts hidden through the "hide" class; the page script decides when to show it.
         const string buttonHtml =
@@ -193,7 +193,7 @@ internal static class ChunkPatcher
     /// Builds a loader snippet that adds the plugin stylesheet and script to the page
     /// when they are not present yet.
     /// </summary>
-    private static string BuildInjection(Microsoft.Extensions.Logging.ILogger logger)
+    private static string BuildInjection(ILogger logger)
     {
         logger.LogDebug("[JellyDoot] Appending external loader snippet to chunk.");
 

@@ -28,7 +28,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         }
         catch (Exception ex)
         {
-            ((ILogger)logger).LogError(ex, "[JellyDoot] Database init failed");
+            logger.LogError(ex, "[JellyDoot] Database init failed");
         }
         // Remove before Add so tags from an earlier startup are not left in place; Add returns
         // early while any line with this plugin attribute is still present.
