@@ -114,7 +114,7 @@ internal static class ChunkPatcher
         var cutAt = int.MaxValue;
         // Everything from the first loader marker to the end of the file is dropped, so the loader
         // must always stay the last thing appended to the chunk.
-        var idx = chunk.IndexOf("\n// JellyDoot-chunk-v1", StringComparison.Ordinal);
+        var idx = chunk.IndexOf("\n" + InjectionStartMarker, StringComparison.Ordinal);
         if (idx >= 0 && idx < cutAt) cutAt = idx;
         // Also matches a loader appended without the marker comment line.
         idx = chunk.IndexOf("\n;(function(){if(document.querySelector('link[data-jd]')", StringComparison.Ordinal);
