@@ -400,10 +400,9 @@ namespace JellyDoot.Api
             [FromQuery] int page = 1,
             [FromQuery] int pageSize = 24)
         {
-            var db = Db;
             // All recommendations are loaded and grouped per item in memory, and sorting and
             // paging happen afterwards on the full list.
-            var all = db.GetAllRecommendations()
+            var all = Db.GetAllRecommendations()
                 .GroupBy(r => r.ItemId)
                 .Select(g => new
                 {
